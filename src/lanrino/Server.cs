@@ -528,7 +528,7 @@ namespace CheatDetector
             try
             {
                 string game = _game;
-                object[] dbArr = Json.Deserialize<object[]>(_dbJson) ?? new object[0];
+                object[] dbArr = Json.DeserializeObject(_dbJson) as object[] ?? new object[0];
 
                 List<Sig> sigs = new List<Sig>();
                 foreach (object o in dbArr)
@@ -984,7 +984,7 @@ namespace CheatDetector
             List<object> list = new List<object>();
             try
             {
-                object[] arr = Json.Deserialize<object[]>(_dbJson) ?? new object[0];
+                object[] arr = Json.DeserializeObject(_dbJson) as object[] ?? new object[0];
                 foreach (object o in arr)
                 {
                     Dictionary<string, object> d = o as Dictionary<string, object>;
