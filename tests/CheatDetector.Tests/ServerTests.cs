@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
@@ -231,7 +230,7 @@ namespace CheatDetector.Tests
             Assert.Equal(true, found["local"]);
             Dict("/api/submit_check", new Dictionary<string, object> { { "nick", "vali" }, { "game", "CS2" }, { "status", "clean" } });
 
-            Restart("", "");
+            Assert.Contains("Ali_Pro", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CheatDetector_data", "checks_local.json")));
             object[] all = (object[])Call("/api/checks");
             Dictionary<string, object> newest = (Dictionary<string, object>)all[0];
             Dictionary<string, object> older = (Dictionary<string, object>)all[1];
