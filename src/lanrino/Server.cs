@@ -177,6 +177,15 @@ namespace CheatDetector
             HttpListenerResponse resp = ctx.Response;
             string path = req.Url.AbsolutePath;
 
+            // Boshqa sayt sahifasidan kelgan POST rad etiladi (brauzer Origin sarlavhasini yuboradi)
+            string origin = req.Headers["Origin"];
+            if (req.HttpMethod == "POST" && origin != null && origin != "http://127.0.0.1:" + _port)
+            {
+                resp.StatusCode = 403;
+                SendJson(resp, new Dictionary<string, object> { { "ok", false }, { "error", "Ruxsat yo'q: so'rov boshqa sahifadan keldi" } });
+                return;
+            }
+
             if (path == "/api/scan" && req.HttpMethod == "POST")
             {
                 // POST body: { game: "..." } — userning tanlagan o'yini
@@ -185,8 +194,7 @@ namespace CheatDetector
                 {
                     try
                     {
-                        byte[] buf = new byte[req.ContentLength64];
-                        req.InputStream.Read(buf, 0, buf.Length);
+                        byte[] buf = new BinaryReader(req.InputStream).ReadBytes((int)req.ContentLength64);
                         Dictionary<string, object> b = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(buf));
                         if (b != null && b.ContainsKey("game")) g = Convert.ToString(b["game"]);
                     }
@@ -244,8 +252,7 @@ namespace CheatDetector
             if (req.ContentLength64 <= 0) return "";
             try
             {
-                byte[] b = new byte[req.ContentLength64];
-                req.InputStream.Read(b, 0, b.Length);
+                byte[] b = new BinaryReader(req.InputStream).ReadBytes((int)req.ContentLength64);
                 return Encoding.UTF8.GetString(b);
             }
             catch { return ""; }
@@ -574,7 +581,7 @@ namespace CheatDetector
                 List<Reg> regexes = new List<Reg>();
                 foreach (Sig sig in unique)
                 {
-                    string p = Regex.Escape(sig.P).Replace("\\ ", "\\s+").Replace("\\-", "\\-?");
+                    string p = Regex.Escape(sig.P).Replace("\\ ", "\\s+").Replace("-", "-?");
                     if (Regex.IsMatch(sig.P, @"\.(exe|dll|jar|zip|bat|cmd|lua|cfg|dat|mod|py)$"))
                         p += "$";
                     regexes.Add(new Reg { G = sig.G, T = sig.T, S = sig.S, Pattern = p, Raw = sig.P });
@@ -592,8 +599,11 @@ namespace CheatDetector
                     string path = null;
                     try { path = pr.MainModule != null ? pr.MainModule.FileName : null; }
                     catch { }
-                    Reg hit = TestName(pr.ProcessName);
-                    if (hit != null) AddFinding("Jarayon", pr.ProcessName, path, hit.S, hit.G, hit.T, hit.Raw);
+                    string name;
+                    try { name = pr.ProcessName; }
+                    catch { continue; } // skanerlash paytida jarayon tugagan
+                    Reg hit = TestName(name);
+                    if (hit != null) AddFinding("Jarayon", name, path, hit.S, hit.G, hit.T, hit.Raw);
                 }
 
                 // DLL modullar
@@ -892,7 +902,7 @@ namespace CheatDetector
 
                         int slash = fn.IndexOf('/');
                         string root = slash >= 0 ? fn.Substring(0, slash) : fn;
-                        if (Regex.IsMatch(root, @"^[A-Z0-9]{8,}$")) roots.Add(root);
+                        if (Regex.IsMatch(root, @"^[a-z0-9]{8,}$")) roots.Add(root);
                     }
 
                     foreach (string f in DoomsdayFiles)

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
@@ -63,6 +64,23 @@ namespace CheatDetector.Tests
             return (Dictionary<string, object>)Call(path, body);
         }
 
+        // Sends the body in two pieces, as a slow network can deliver it.
+        private Dictionary<string, object> PostInTwoPieces(string path, object body)
+        {
+            byte[] json = Encoding.UTF8.GetBytes(Json.Serialize(body));
+            byte[] head = Encoding.ASCII.GetBytes("POST " + path + " HTTP/1.1\r\nHost: 127.0.0.1:" + _port + "\r\nContent-Length: " + json.Length + "\r\nConnection: close\r\n\r\n");
+            using (TcpClient c = new TcpClient("127.0.0.1", _port))
+            {
+                NetworkStream s = c.GetStream();
+                s.Write(head, 0, head.Length);
+                s.Write(json, 0, 5);
+                Thread.Sleep(300);
+                s.Write(json, 5, json.Length - 5);
+                string reply = new StreamReader(s).ReadToEnd();
+                return (Dictionary<string, object>)Json.DeserializeObject(reply.Substring(reply.IndexOf("\r\n\r\n") + 4));
+            }
+        }
+
         private static string Plant(string relative, params string[] zipEntries)
         {
             string path = Path.Combine(Home, relative);
@@ -80,7 +98,7 @@ namespace CheatDetector.Tests
 
         private object[] Scan(string game, bool checkSecondStartRefused = false)
         {
-            Assert.Equal(true, Dict("/api/scan", new Dictionary<string, object> { { "game", game } })["started"]);
+            Assert.Equal(true, PostInTwoPieces("/api/scan", new Dictionary<string, object> { { "game", game } })["started"]);
             if (checkSecondStartRefused) Assert.Equal(false, Dict("/api/scan", new Dictionary<string, object> { { "game", game } })["started"]);
             Dictionary<string, object> status = Dict("/api/status");
             for (int i = 0; i < 600 && (string)status["phase"] != "done" && (string)status["phase"] != "error"; i++)
@@ -142,7 +160,14 @@ namespace CheatDetector.Tests
             using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 run.SetValue("Clicker", @"C:\Tools\OPAutoClicker.exe");
 
-            object[] findings = Scan("Minecraft");
+            // Short-lived processes keep starting and ending while the scan lists processes.
+            bool scanned = false;
+            Thread churn = new Thread(delegate () { while (!scanned) Process.Start("sleep", "0.01"); });
+            churn.IsBackground = true;
+            churn.Start();
+            object[] findings;
+            try { findings = Scan("Minecraft"); }
+            finally { scanned = true; }
 
             AssertFinding(findings, file, "Fayl", "critical", "Minecraft");
             AssertFinding(findings, folder, "Papka", "critical", "Minecraft");
@@ -153,6 +178,7 @@ namespace CheatDetector.Tests
         public void ScanRulesJarContentsGameFilterAndSingleRun()
         {
             string structure = Plant(@"Desktop/mods/optimizer.jar", "mod_d.class", "addon3.json");
+            string randomRoot = Plant(@"Desktop/mods/utility.jar", "mod_d.class", "a8f3k2q9/Main.class");
             string marked = Plant(@"Desktop/mods/utils.jar", "readme.txt=made by patlozer");
             string plain = Plant(@"Desktop/mods/sodium.jar", "fabric.mod.json", "net/sodium/Sodium.class");
             string otherGame = Plant(@"Desktop/wurst.jar");
@@ -162,6 +188,8 @@ namespace CheatDetector.Tests
 
             AssertFinding(findings, structure, "JAR ichi", "critical", "Minecraft");
             Assert.StartsWith("struktura: mod_d.class, addon3.json", (string)Finding(findings, structure)["pattern"]);
+            AssertFinding(findings, randomRoot, "JAR ichi", "critical", "Minecraft");
+            Assert.Equal("struktura: mod_d.class, random root: a8f3k2q9", Finding(findings, randomRoot)["pattern"]);
             AssertFinding(findings, marked, "JAR ichi", "critical", "Minecraft");
             Assert.Null(Finding(findings, plain));
             Assert.Null(Finding(findings, otherGame));
@@ -222,13 +250,22 @@ namespace CheatDetector.Tests
         [Fact]
         public void SubmitAndListChecksLocally()
         {
+            using (WebClient page = new WebClient())
+            {
+                page.Headers["Origin"] = "http://127.0.0.1:" + _port;
+                Assert.Contains("\"ok\":true", page.UploadString("http://127.0.0.1:" + _port + "/api/submit_check", "{\"nick\":\"from_page\"}"));
+                page.Headers["Origin"] = "http://other.example";
+                WebException e = Assert.Throws<WebException>(delegate () { page.UploadString("http://127.0.0.1:" + _port + "/api/submit_check", "{\"nick\":\"forged\"}"); });
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)e.Response).StatusCode);
+            }
             Dictionary<string, object> found = Dict("/api/submit_check", new Dictionary<string, object> {
                 { "nick", "Ali_Pro" }, { "game", "Minecraft" }, { "status", "found" }, { "server", "Welrivia" },
                 { "details", new object[] { new Dictionary<string, object> { { "name", "wurst" } } } }
             });
             Assert.Equal(true, found["ok"]);
             Assert.Equal(true, found["local"]);
-            Dict("/api/submit_check", new Dictionary<string, object> { { "nick", "vali" }, { "game", "CS2" }, { "status", "clean" } });
+            Assert.Equal(true, PostInTwoPieces("/api/submit_check", new Dictionary<string, object> { { "nick", "vali" }, { "game", "CS2" }, { "status", "clean" } })["ok"]);
+            Assert.Empty((object[])Call("/api/checks?q=forged"));
 
             Assert.Contains("Ali_Pro", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CheatDetector_data", "checks_local.json")));
             object[] all = (object[])Call("/api/checks");
