@@ -194,8 +194,7 @@ namespace CheatDetector
                 {
                     try
                     {
-                        byte[] buf = new BinaryReader(req.InputStream).ReadBytes((int)req.ContentLength64);
-                        Dictionary<string, object> b = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(buf));
+                        Dictionary<string, object> b = Json.Deserialize<Dictionary<string, object>>(ReadBody(req));
                         if (b != null && b.ContainsKey("game")) g = Convert.ToString(b["game"]);
                     }
                     catch { }
