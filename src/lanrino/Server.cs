@@ -216,8 +216,7 @@ namespace CheatDetector
             }
             else if (path == "/api/submit_check" && req.HttpMethod == "POST")
             {
-                string bodyJson = ReadBody(req);
-                SendJson(resp, SubmitCheck(bodyJson));
+                SendJson(resp, SubmitCheck(ReadBody(req)));
             }
             else if (path == "/api/open_file")
             {
@@ -303,7 +302,7 @@ namespace CheatDetector
             try
             {
                 // action=submit — xavfsiz yo'l, moderator ko'rigidan o'tadi
-                object dataArr = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : (object)new object[0];
+                object dataArr = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
                 Dictionary<string, object> payload = new Dictionary<string, object> {
                     { "action", "submit" }, { "token", token },
                     { "nick", Obj(obj, "nick", "") }, { "game", Obj(obj, "game", "") },
@@ -344,7 +343,7 @@ namespace CheatDetector
                 string game = Obj(obj, "game", "").Trim();
                 string userStatus = Obj(obj, "status", "found") == "clean" ? "clean" : "found";
                 string reviewStatus = userStatus == "clean" ? "clean" : "needs_review";
-                object dataArr = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : (object)new object[0];
+                object dataArr = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
                 int total = 0;
                 try
                 {
@@ -562,7 +561,7 @@ namespace CheatDetector
                     }
                     if (expand)
                     {
-                        string[] variants = { "-client", " client", "_client", " hack", " hack", " loader", "-loader", " injector", "-injector", ".exe", ".dll" };
+                        string[] variants = { "-client", " client", "_client", " hack", " loader", "-loader", " injector", "-injector", ".exe", ".dll" };
                         foreach (string v in variants)
                             sigs.Add(new Sig { P = (first + v).ToLowerInvariant(), G = g, T = t, S = s });
                     }
@@ -636,8 +635,8 @@ namespace CheatDetector
 
                 List<Item> allItems = new List<Item>();
                 Walk(new[] { Path.Combine(user, "Desktop"), Path.Combine(user, "Downloads"), Path.Combine(user, "Documents") }, 4, exts, skipSet, allItems);
-                Walk(new[] { Path.Combine(appData) }, 3, exts, skipSet, allItems);
-                Walk(new[] { Path.Combine(localApp), "C:\\Program Files", "C:\\Program Files (x86)" }, 3, exts, skipSet, allItems);
+                Walk(new[] { appData }, 3, exts, skipSet, allItems);
+                Walk(new[] { localApp, "C:\\Program Files", "C:\\Program Files (x86)" }, 3, exts, skipSet, allItems);
                 string dotMc = Path.Combine(user, ".minecraft");
                 if (Directory.Exists(dotMc)) Walk(new[] { dotMc }, 3, exts, skipSet, allItems);
 
