@@ -222,16 +222,16 @@ namespace CheatDetector
             {
                 // Faylni Explorer da belgilab ko'rsatish
                 string p = req.QueryString["path"] ?? "";
-                bool openedAny = false;
+                bool opened = false;
                 string msg = "";
                 if (!string.IsNullOrEmpty(p) && File.Exists(p))
                 {
-                    try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + p + "\"")); openedAny = true; }
+                    try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + p + "\"")); opened = true; }
                     catch (Exception e) { msg = e.Message; }
                 }
                 else
                     msg = "Fayl topilmadi: " + p;
-                SendJson(resp, new Dictionary<string, object> { { "ok", openedAny }, { "msg", msg } });
+                SendJson(resp, new Dictionary<string, object> { { "ok", opened }, { "msg", msg } });
             }
             else
                 ServeStatic(path, resp);
@@ -302,11 +302,11 @@ namespace CheatDetector
             try
             {
                 // action=submit — xavfsiz yo'l, moderator ko'rigidan o'tadi
-                object dataArr = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
+                object details = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
                 Dictionary<string, object> payload = new Dictionary<string, object> {
                     { "action", "submit" }, { "token", token },
                     { "nick", Obj(obj, "nick", "") }, { "game", Obj(obj, "game", "") },
-                    { "details", dataArr },
+                    { "details", details },
                     { "server", Obj(obj, "server", "Welrivia") }, { "app_version", _appVersion }
                 };
                 using (WebClient wc = new WebClient())
@@ -343,15 +343,15 @@ namespace CheatDetector
                 string game = Obj(obj, "game", "").Trim();
                 string userStatus = Obj(obj, "status", "found") == "clean" ? "clean" : "found";
                 string reviewStatus = userStatus == "clean" ? "clean" : "needs_review";
-                object dataArr = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
+                object details = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
                 int total = 0;
                 try
                 {
-                    object[] arr = dataArr as object[];
+                    object[] arr = details as object[];
                     if (arr != null) total = arr.Length;
                     else
                     {
-                        ArrayList al = dataArr as ArrayList;
+                        ArrayList al = details as ArrayList;
                         if (al != null) total = al.Count;
                     }
                 }
@@ -364,7 +364,7 @@ namespace CheatDetector
                 entry["server"] = Obj(obj, "server", "Welrivia");
                 entry["date"] = DateTime.Now.ToString("yyyy-MM-dd");
                 entry["created_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-                entry["details"] = dataArr;
+                entry["details"] = details;
                 entry["total"] = total;
                 _localChecks.Insert(0, entry);
                 SaveLocalChecks();
@@ -409,12 +409,12 @@ namespace CheatDetector
             lock (LocalLock)
             {
                 List<object> result = new List<object>();
-                string qq = (q ?? "").Trim().ToLower();
+                string query = (q ?? "").Trim().ToLower();
                 foreach (object o in _localChecks)
                 {
                     Dictionary<string, object> d = o as Dictionary<string, object>;
                     if (d == null) continue;
-                    if (qq != "" && ((Convert.ToString(d["nick"]) ?? "").ToLower().IndexOf(qq) < 0)) continue;
+                    if (query != "" && ((Convert.ToString(d["nick"]) ?? "").ToLower().IndexOf(query) < 0)) continue;
                     if (!string.IsNullOrEmpty(game) && !string.Equals(Convert.ToString(d["game"]), game, StringComparison.OrdinalIgnoreCase)) continue;
                     result.Add(d);
                 }
@@ -727,9 +727,9 @@ namespace CheatDetector
             string t = text.ToLowerInvariant();
             List<Reg> regexes;
             lock (StateLock) { regexes = _regexes; }
-            foreach (Reg g in regexes)
+            foreach (Reg r in regexes)
             {
-                if (Regex.IsMatch(t, g.Pattern)) return g;
+                if (Regex.IsMatch(t, r.Pattern)) return r;
             }
             return null;
         }
@@ -894,8 +894,8 @@ namespace CheatDetector
                         if (fn.StartsWith("net/java/"))
                         {
                             hasHookNet = true;
-                            string base2 = fn.Substring(fn.LastIndexOf('/') + 1);
-                            if (Regex.IsMatch(base2, @"^[a-z0-9]{1,2}\.class$")) hookNetCount++;
+                            string baseName = fn.Substring(fn.LastIndexOf('/') + 1);
+                            if (Regex.IsMatch(baseName, @"^[a-z0-9]{1,2}\.class$")) hookNetCount++;
                         }
 
                         int slash = fn.IndexOf('/');
@@ -1161,7 +1161,7 @@ namespace CheatDetector
                 catch { }
 
                 long uptimeSec = 0;
-                try { if (!string.IsNullOrEmpty(boot)) { DateTime boot2 = ManagementDateTimeConverter.ToDateTime(boot); uptimeSec = (long)DateTime.Now.Subtract(boot2).TotalSeconds; } }
+                try { if (!string.IsNullOrEmpty(boot)) { DateTime bootTime = ManagementDateTimeConverter.ToDateTime(boot); uptimeSec = (long)DateTime.Now.Subtract(bootTime).TotalSeconds; } }
                 catch { }
 
                 bool isAdmin;
@@ -1204,11 +1204,11 @@ namespace CheatDetector
                     {
                         try
                         {
-                            using (RegistryKey sub2 = key.OpenSubKey(name))
+                            using (RegistryKey appKey = key.OpenSubKey(name))
                             {
-                                if (sub2 == null) continue;
-                                object display = sub2.GetValue("DisplayName");
-                                object version = sub2.GetValue("DisplayVersion");
+                                if (appKey == null) continue;
+                                object display = appKey.GetValue("DisplayName");
+                                object version = appKey.GetValue("DisplayVersion");
                                 string dname = display == null ? null : Convert.ToString(display);
                                 if (string.IsNullOrWhiteSpace(dname)) continue;
                                 if (skip.IsMatch(dname)) continue;
