@@ -125,7 +125,7 @@ namespace CheatDetector
             return max + 1;
         }
 
-        private static string Obj(Dictionary<string, object> d, string key, string def)
+        private static string GetString(Dictionary<string, object> d, string key, string def)
         {
             return (d != null && d.ContainsKey(key)) ? (Convert.ToString(d[key]) ?? def) : def;
         }
@@ -305,9 +305,9 @@ namespace CheatDetector
                 object details = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
                 Dictionary<string, object> payload = new Dictionary<string, object> {
                     { "action", "submit" }, { "token", token },
-                    { "nick", Obj(obj, "nick", "") }, { "game", Obj(obj, "game", "") },
+                    { "nick", GetString(obj, "nick", "") }, { "game", GetString(obj, "game", "") },
                     { "details", details },
-                    { "server", Obj(obj, "server", "Welrivia") }, { "app_version", _appVersion }
+                    { "server", GetString(obj, "server", "Welrivia") }, { "app_version", _appVersion }
                 };
                 using (WebClient wc = new WebClient())
                 {
@@ -339,9 +339,9 @@ namespace CheatDetector
             {
                 Dictionary<string, object> entry = new Dictionary<string, object>();
                 int id = NextLocalId();
-                string nick = Obj(obj, "nick", "").Trim();
-                string game = Obj(obj, "game", "").Trim();
-                string userStatus = Obj(obj, "status", "found") == "clean" ? "clean" : "found";
+                string nick = GetString(obj, "nick", "").Trim();
+                string game = GetString(obj, "game", "").Trim();
+                string userStatus = GetString(obj, "status", "found") == "clean" ? "clean" : "found";
                 string reviewStatus = userStatus == "clean" ? "clean" : "needs_review";
                 object details = (obj != null && obj.ContainsKey("details") && obj["details"] != null) ? obj["details"] : new object[0];
                 int total = 0;
@@ -361,7 +361,7 @@ namespace CheatDetector
                 entry["game"] = game;
                 entry["status"] = userStatus;
                 entry["review_status"] = reviewStatus;
-                entry["server"] = Obj(obj, "server", "Welrivia");
+                entry["server"] = GetString(obj, "server", "Welrivia");
                 entry["date"] = DateTime.Now.ToString("yyyy-MM-dd");
                 entry["created_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                 entry["details"] = details;
